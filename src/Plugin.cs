@@ -88,7 +88,7 @@ public sealed class Plugin : MonoBehaviour
             if (Decisions == null) throw new MissingFieldException("CreatureSorterRunner.LastDecisions");
             harmony.PatchAll(typeof(Plugin).Assembly);
             ready = true;
-            Logger.LogInfo("Luck Finds 1.5.1 loaded. Lucky gear chances: creatures=" + chance.Value + "%, bounties=" +
+            Logger.LogInfo("Luck Finds " + Bootstrap.Version + " loaded. Lucky gear chances: creatures=" + chance.Value + "%, bounties=" +
                            bountyChance.Value + "%, vendor=" + vendorChance.Value + "%. Lucky bounty coins: 20% chance for 3x coins.");
         }
         catch (Exception e)
@@ -491,7 +491,7 @@ public sealed class Plugin : MonoBehaviour
         if (!LoadBountyRewards()) return;
         // Only unaccepted offers for the local player get a decision; accepted bounties keep their
         // coins.
-        var local = offers.Where(b => b != null && b.State == BountyState.Unaccepted && b.PlayerID == Player.m_localPlayer.GetPlayerID()).ToList();
+        var local = offers.Where(b => b != null && b.State == BountyState.Available && b.PlayerID == Player.m_localPlayer.GetPlayerID()).ToList();
         var changed = false;
         foreach (var offer in local)
         {
@@ -579,7 +579,7 @@ public sealed class Plugin : MonoBehaviour
         private static void Postfix(ref GatedItemTypeMode __result)
         {
             // While active, gating always uses boss mode.
-            if (Active) __result = GatedItemTypeMode.Boss;
+            if (Active) __result = GatedItemTypeMode.BossKillUnlocksNextBiomeItems;
         }
     }
 

@@ -1,0 +1,2 @@
+using BepInEx.Bootstrap;
+Chainloader.Start(typeof(EpicLoot.EpicLoot), typeof(LocalEpicLootLuckyFinds.Bootstrap));
