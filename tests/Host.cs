@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -18,6 +19,22 @@ namespace LocalEpicLootLuckyFinds.Tests
         protected Host() { Console.SetOut(Log); Paths.ConfigPath = ConfigDir; }
 
         protected static void Load(params Type[] plugins) => Chainloader.Start(plugins);
+
+        /// <summary>A new world, the settings files of the add-on and of Epic Loot, then both loaded.</summary>
+        protected Player Play(string settings = "", string epicLootSettings = "")
+        {
+            var player = World.Build();
+            File.WriteAllText(Path.Combine(ConfigDir, Plugin.Guid + ".cfg"), settings);
+            File.WriteAllText(Path.Combine(ConfigDir, "randyknapp.mods.epicloot.cfg"), epicLootSettings);
+            Load(typeof(EpicLoot.EpicLoot), typeof(Bootstrap));
+            return player;
+        }
+
+        protected static List<string> Kill(string creature)
+        {
+            World.Spawn(creature).OnDeath();
+            return World.PickUp();
+        }
 
         public void Dispose()
         {
