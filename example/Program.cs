@@ -6,9 +6,10 @@ using System;
 using System.IO;
 using BepInEx;
 using BepInEx.Bootstrap;
+using EpicLoot.Adventure;
 
 Session("Default settings", "");
-Session("Creature lucky chance 100%", "[Creatures]\nLucky Gear Chance Percent = 100\n");
+Session("Lucky chances 100%", "[Creatures]\nLucky Gear Chance Percent = 100\n[Bounties]\nLucky Gear Chance Percent = 100\n");
 Session("Add-on disabled", "[General]\nEnabled = false\n");
 
 static void Session(string title, string settings)
@@ -17,15 +18,27 @@ static void Session(string title, string settings)
     if (Directory.Exists(Paths.ConfigPath)) Directory.Delete(Paths.ConfigPath, true);
     Directory.CreateDirectory(Paths.ConfigPath);
     File.WriteAllText(Path.Combine(Paths.ConfigPath, "local.epicloot.luckyfinds.cfg"), settings);
-    World.Build();
+    var player = World.Build();
     Chainloader.Start(typeof(EpicLoot.EpicLoot), typeof(LocalEpicLootLuckyFinds.Bootstrap));
-    Kill(World.Spawn("Draugr"));
+    Kill("Creature", World.Spawn("Draugr"));
+
+    var bounties = AdventureDataManager.Bounties;
+    var bounty = bounties.GetAvailableBounties(bounties.GetCurrentInterval(), true, null).Find(b => b.Target == "Draugr");
+    bounty.State = BountyState.InProgress;
+    player.GetAdventureSaveData().Bounties.Add(bounty);
+    Console.WriteLine("Accepted bounty " + bounty.ID + ": " + bounty.Target + " in the " + bounty.Biome);
+    Kill("Bounty target", World.Spawn("Draugr", bountyId: bounty.ID));
+    Kill("Bounty minion", World.Spawn("Draugr", bountyId: bounty.ID, isAdd: true));
+    World.Spawn("Draugr", true, bounty.ID).OnDeath();
+    Console.WriteLine("Bounty target left a corpse; next frame:");
+    World.Frame();
+    Console.WriteLine("Corpse dropped: " + string.Join(", ", World.PickUp()));
     UnityEngine.Object.Destroy(Chainloader.ManagerObject);
 }
 
-static void Kill(Character creature)
+static void Kill(string what, Character creature)
 {
     var name = creature.name;
     creature.OnDeath();
-    Console.WriteLine(name + " dropped: " + string.Join(", ", World.PickUp()));
+    Console.WriteLine(what + " " + name + " dropped: " + string.Join(", ", World.PickUp()));
 }

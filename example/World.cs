@@ -6,6 +6,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using EpicLoot;
+using EpicLoot.Adventure;
 using EpicLoot.GatedItemType;
 using UnityEngine;
 using static Heightmap.Biome;
@@ -45,6 +46,9 @@ public static class World
         CreatureSorterRunner.Sort(new() { ["Draugr"] = new[] { Swamp }, ["Greydwarf"] = new[] { BlackForest }, ["Neck"] = new[] { Swamp, Meadows } });
         LootRoller.LootTables.Clear();
         LootRoller.LootTables["Draugr"] = Table("SwordSilver", "ArmorIronChest!", "Entrails");
+        AdventureDataManager.Bounties = new();
+        AdventureDataManager.Bounties.Targets.AddRange(new[] { ("Draugr", Swamp, 120), ("Greydwarf", BlackForest, 40), ("Troll", BlackForest, 150),
+            ("Blob", Swamp, 60), ("Wraith", Swamp, 90), ("Wolf", Mountain, 80), ("Drake", Mountain, 110), ("Fuling", Plains, 130) });
         var player = new GameObject("Player").AddComponent<Player>();
         player.m_playerID = 1001;
         return Player.m_localPlayer = player;
@@ -69,14 +73,22 @@ public static class World
         new() { Loot = items.Select(i => new LootDrop { Item = i.TrimEnd('!'), Unidentified = i.EndsWith("!") }).ToList() };
 
     /// <summary>A creature as the game names its instances, e.g. "Draugr(Clone)".</summary>
-    public static Character Spawn(string name, bool ragdoll = false)
+    public static Character Spawn(string name, bool ragdoll = false, string bountyId = null, bool isAdd = false)
     {
         var creature = new GameObject(name + "(Clone)");
-        creature.AddComponent<ZNetView>();
+        var zdo = creature.AddComponent<ZNetView>().GetZDO();
+        if (bountyId != null) zdo.Set("BountyID", bountyId);
+        zdo.Set("IsAdd", isAdd);
         creature.AddComponent<CharacterDrop>();
         var character = creature.AddComponent<Character>();
         character.m_ragdoll = ragdoll;
         return character;
+    }
+
+    /// <summary>One frame: Update on every object in the scene.</summary>
+    public static void Frame()
+    {
+        foreach (var gameObject in Object.FindObjectsOfType<Component>().Select(c => c.gameObject).Distinct().ToList()) gameObject.SendMessage("Update");
     }
 
     /// <summary>The names of the items lying in the world, which are then picked up.</summary>
