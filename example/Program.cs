@@ -9,7 +9,7 @@ using BepInEx.Bootstrap;
 using EpicLoot.Adventure;
 
 Session("Default settings", "");
-Session("Lucky chances 100%", "[Creatures]\nLucky Gear Chance Percent = 100\n[Bounties]\nLucky Gear Chance Percent = 100\n");
+Session("Lucky chances 100%", "[Creatures]\nLucky Gear Chance Percent = 100\n[Bounties]\nLucky Gear Chance Percent = 100\n[Vendor]\nLucky Gear Chance Percent = 100\n");
 Session("Add-on disabled", "[General]\nEnabled = false\n");
 
 static void Session(string title, string settings)
@@ -33,8 +33,24 @@ static void Session(string title, string settings)
     Console.WriteLine("Bounty target left a corpse; next frame:");
     World.Frame();
     Console.WriteLine("Corpse dropped: " + string.Join(", ", World.PickUp()));
+
+    var vendor = World.OpenVendor();
+    ShowOffers("Vendor opened", vendor);
+    for (var frame = 0; frame < 3; frame++) World.Frame();
+    vendor.enabled = false;
+    vendor.enabled = true;
+    ShowOffers("Vendor reopened", vendor);
+    World.Frame();
+    vendor.enabled = false;
+    ZNet.instance.m_netTime += EpicLoot.Adventure.Feature.AdventureFeature.IntervalSeconds;
+    vendor.enabled = true;
+    ShowOffers("Vendor opened in the next interval", vendor);
+    World.Frame();
     UnityEngine.Object.Destroy(Chainloader.ManagerObject);
 }
+
+static void ShowOffers(string what, MerchantPanel vendor) =>
+    Console.WriteLine(what + ", offers: " + string.Join("; ", vendor.GambleOffers.ConvertAll(World.Describe)));
 
 static void Kill(string what, Character creature)
 {

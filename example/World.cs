@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Linq;
 using EpicLoot;
 using EpicLoot.Adventure;
+using EpicLoot.Adventure.Feature;
 using EpicLoot.GatedItemType;
 using UnityEngine;
 using static Heightmap.Biome;
@@ -46,6 +47,9 @@ public static class World
         CreatureSorterRunner.Sort(new() { ["Draugr"] = new[] { Swamp }, ["Greydwarf"] = new[] { BlackForest }, ["Neck"] = new[] { Swamp, Meadows } });
         LootRoller.LootTables.Clear();
         LootRoller.LootTables["Draugr"] = Table("SwordSilver", "ArmorIronChest!", "Entrails");
+        AdventureDataManager.Gamble = new();
+        AdventureDataManager.Gamble.Stock.AddRange(new[] { ("SwordBronze", 400, ItemRarity.Magic), ("ArmorBronzeChest", 500, ItemRarity.Rare),
+            ("SwordSilver", 900, ItemRarity.Epic), ("ArmorIronChest", 800, ItemRarity.Magic), ("Entrails", 20, ItemRarity.Magic) });
         AdventureDataManager.Bounties = new();
         AdventureDataManager.Bounties.Targets.AddRange(new[] { ("Draugr", Swamp, 120), ("Greydwarf", BlackForest, 40), ("Troll", BlackForest, 150),
             ("Blob", Swamp, 60), ("Wraith", Swamp, 90), ("Wolf", Mountain, 80), ("Drake", Mountain, 110), ("Fuling", Plains, 130) });
@@ -84,6 +88,10 @@ public static class World
         character.m_ragdoll = ragdoll;
         return character;
     }
+
+    public static MerchantPanel OpenVendor() => new GameObject("Vendor").AddComponent<MerchantPanel>();
+
+    public static string Describe(SecretStashItemInfo offer) => offer.ItemID + " (" + offer.Cost.Coins + " coins, " + offer.Rarity + ")";
 
     /// <summary>One frame: Update on every object in the scene.</summary>
     public static void Frame()
