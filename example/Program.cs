@@ -49,8 +49,12 @@ static void Session(string title, string settings)
     UnityEngine.Object.Destroy(Chainloader.ManagerObject);
 }
 
-static void ShowOffers(string what, MerchantPanel vendor) =>
+static void ShowOffers(string what, MerchantPanel vendor)
+{
     Console.WriteLine(what + ", offers: " + string.Join("; ", vendor.GambleOffers.ConvertAll(World.Describe)));
+    foreach (var bounty in vendor.BountyList)
+        Console.WriteLine("  Bounty " + bounty.NameText.text + " " + bounty.NameText.color + " | tooltip: " + bounty.Tooltip.m_topic + ": " + bounty.Tooltip.m_text.Replace("\n", " "));
+}
 
 static void Kill(string what, Character creature)
 {

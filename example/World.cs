@@ -52,7 +52,7 @@ public static class World
             ("SwordSilver", 900, ItemRarity.Epic), ("ArmorIronChest", 800, ItemRarity.Magic), ("Entrails", 20, ItemRarity.Magic) });
         AdventureDataManager.Bounties = new();
         AdventureDataManager.Bounties.Targets.AddRange(new[] { ("Draugr", Swamp, 120), ("Greydwarf", BlackForest, 40), ("Troll", BlackForest, 150),
-            ("Blob", Swamp, 60), ("Wraith", Swamp, 90), ("Wolf", Mountain, 80), ("Drake", Mountain, 110), ("Fuling", Plains, 130) });
+            ("Blob", Swamp, 60), ("Wraith", Swamp, 90), ("Wolf", Mountain, 80), ("Drake", Mountain, 110), ("Fuling", Plains, 130), ("Leech", Swamp, 50) });
         var player = new GameObject("Player").AddComponent<Player>();
         player.m_playerID = 1001;
         return Player.m_localPlayer = player;
