@@ -53,7 +53,7 @@ static void ShowOffers(string what, MerchantPanel vendor)
 {
     Console.WriteLine(what + ", offers: " + string.Join("; ", vendor.GambleOffers.ConvertAll(World.Describe)));
     foreach (var bounty in vendor.BountyList)
-        Console.WriteLine("  Bounty " + bounty.NameText.text + " " + bounty.NameText.color + " | tooltip: " + bounty.Tooltip.m_topic + ": " + bounty.Tooltip.m_text.Replace("\n", " "));
+        Console.WriteLine("  " + bounty.NameText.text + " " + bounty.NameText.color + " | tooltip: " + bounty.Tooltip.m_topic + ": " + bounty.Tooltip.m_text.Replace("\n", " "));
 }
 
 static void Kill(string what, Character creature)

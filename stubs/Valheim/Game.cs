@@ -102,7 +102,12 @@ public class Character : MonoBehaviour
     public void OnDeath()
     {
         var drop = GetComponent<CharacterDrop>();
-        if (m_ragdoll) new GameObject(gameObject.name + " corpse").AddComponent<ZNetView>().gameObject.AddComponent<Ragdoll>().Setup(default, drop);
+        if (m_ragdoll)
+        {
+            var corpse = new GameObject(gameObject.name + " corpse");
+            corpse.AddComponent<ZNetView>();
+            corpse.AddComponent<Ragdoll>().Setup(default, drop);
+        }
         else if (drop) drop.OnDeath();
         Destroy(gameObject);
     }
