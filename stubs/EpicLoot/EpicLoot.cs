@@ -128,7 +128,7 @@ namespace EpicLoot
             var itemName = GatedItemTypeHelper.GetGatedItemNameFromItemOrType(lootDrop.Item, mode);
             if (!ObjectDB.instance.GetItemPrefab(itemName) && GatedItemTypeHelper.AllItemsWithDetails.TryGetValue(lootDrop.Item, out var details))
                 itemName = GatedItemTypeHelper.GetGatedItemNameFromItemOrType(details.Type, mode);
-            if (itemName != null) Spawn(itemName, itemName, output);
+            Spawn(itemName, itemName, output);
         }
 
         private static bool Spawn(string itemName, string objectName, LootOutput output)
