@@ -67,8 +67,7 @@ namespace LocalEpicLootLuckyFinds.Tests
         [Fact]
         public void InvalidHistoryTurnsLuckyCoinsOff()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(HistoryPath));
-            File.WriteAllText(HistoryPath, "{\"0-1-Greydwarf\": {\"BaseCoins\": 40, \"Coins\": 80, \"Lucky\": true}}");
+            Write(HistoryPath, "{\"0-1-Greydwarf\": {\"BaseCoins\": 40, \"Coins\": 80, \"Lucky\": true}}");
             Play();
             Assert.Equal(AdventureDataManager.Bounties.Targets.Select(t => t.Target + ": " + t.Coins + " coins"), Names(World.OpenVendor()));
             Assert.Contains("Lucky bounty coins disabled: cannot read saved history: Invalid bounty history", Log.ToString());

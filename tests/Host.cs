@@ -24,10 +24,18 @@ namespace LocalEpicLootLuckyFinds.Tests
         protected Player Play(string settings = "", string epicLootSettings = "")
         {
             var player = World.Build();
-            File.WriteAllText(Path.Combine(ConfigDir, Plugin.Guid + ".cfg"), settings);
-            File.WriteAllText(Path.Combine(ConfigDir, "randyknapp.mods.epicloot.cfg"), epicLootSettings);
+            Write(Plugin.Guid + ".cfg", settings);
+            Write("randyknapp.mods.epicloot.cfg", epicLootSettings);
             Load(typeof(EpicLoot.EpicLoot), typeof(Bootstrap));
             return player;
+        }
+
+        /// <summary>Writes a file under the config folder, e.g. a saved history.</summary>
+        protected void Write(string path, string text)
+        {
+            path = Path.Combine(ConfigDir, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, text);
         }
 
         protected static List<string> Kill(string creature)

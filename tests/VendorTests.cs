@@ -18,12 +18,6 @@ namespace LocalEpicLootLuckyFinds.Tests
 
         private static string[] Offers(MerchantPanel vendor) => vendor.GambleOffers.Select(World.Describe).ToArray();
 
-        private void WriteHistory(string json)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(HistoryPath));
-            File.WriteAllText(HistoryPath, json);
-        }
-
         [Fact]
         public void VendorDropsOffersAboveProgressionAndUpgradesLuckyOnesOnce()
         {
@@ -59,7 +53,7 @@ namespace LocalEpicLootLuckyFinds.Tests
         [InlineData("{\"0|SwordBronze-Magic-400\": null}")]
         public void UnreadableHistoryTurnsLuckyStockOff(string history)
         {
-            WriteHistory(history);
+            Write(HistoryPath, history);
             Play(Lucky);
             Assert.Equal(Filtered, Offers(World.OpenVendor()));
             Assert.Contains("Lucky vendor stock disabled for this session", Log.ToString());
@@ -76,7 +70,7 @@ namespace LocalEpicLootLuckyFinds.Tests
         [Fact]
         public void SavedUpgradeThatNoLongerFitsIsNotShown()
         {
-            WriteHistory("{\"0|SwordBronze-Magic-400\": {\"Upgrade\": \"SwordIronFire\"}, \"0|ArmorBronzeChest-Rare-500\": {\"Upgrade\": \"Entrails\"}, \"0|ArmorLeatherChest-Magic-100\": {\"Upgrade\": \"SwordGone\"}}");
+            Write(HistoryPath, "{\"0|SwordBronze-Magic-400\": {\"Upgrade\": \"SwordIronFire\"}, \"0|ArmorBronzeChest-Rare-500\": {\"Upgrade\": \"Entrails\"}, \"0|ArmorLeatherChest-Magic-100\": {\"Upgrade\": \"SwordGone\"}}");
             Play(Lucky);
             AdventureDataManager.Gamble.Stock.Add(("ArmorLeatherChest", 100, ItemRarity.Magic));
             Assert.Equal(Filtered.Append("ArmorLeatherChest (100 coins, Magic)"), Offers(World.OpenVendor()));

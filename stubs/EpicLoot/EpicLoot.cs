@@ -96,11 +96,9 @@ namespace EpicLoot
         public static bool AnyItemSpawnCheatsActive() => EpicLoot.spawnCheats.Value;
 
         /// <summary>Rolls the loot table of a creature by its name, as the game names instances or not.</summary>
-        public static LootOutput RollLoot(string objectName)
+        public static void RollLoot(string objectName)
         {
-            var output = new LootOutput();
-            if (LootTables.TryGetValue(objectName.Replace("(Clone)", "").Trim(), out var table)) RollLootTableInternal(table, 1, objectName, default, output);
-            return output;
+            if (LootTables.TryGetValue(objectName.Replace("(Clone)", "").Trim(), out var table)) RollLootTableInternal(table, 1, objectName, default, new LootOutput());
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
