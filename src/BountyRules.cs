@@ -3,9 +3,6 @@
  * decision is consistent.
  */
 using System.Collections.Generic;
-using HarmonyLib;
-using UnityEngine;
-using UnityEngine.UI;
 
 namespace LocalEpicLootLuckyFinds
 {
