@@ -180,8 +180,8 @@ public sealed class Plugin : MonoBehaviour
             var native = bountyScoped ? order.IndexOf(context.Bounty.Biome) :
                 decision == null ? -1 : order.FindIndex(b => string.Equals(b.ToString(), decision.Biome, StringComparison.OrdinalIgnoreCase));
             if (native < 0) return null;
-            var t = ObjectDB.instance;
-            var source = t?.GetItemPrefab(drop.Item)?.GetComponent<ItemDrop>();
+            var db = ObjectDB.instance;
+            var source = db?.GetItemPrefab(drop.Item)?.GetComponent<ItemDrop>();
             if (!Equipment(source?.m_itemData)) return null;
             var cap = Ceiling(order);
             // Creatures can only win when their native region is above the cap; bounties only when
@@ -194,14 +194,14 @@ public sealed class Plugin : MonoBehaviour
             var sameSlot = new List<string>();
             var sameTier = new List<string>();
             // Only items with an enabled recipe, not flagged m_noCraftOnlyUpgrade, can be chosen.
-            var craftable = new HashSet<string>(t.m_recipes.Where(r => r != null && r.m_enabled && !r.m_noCraftOnlyUpgrade && r.m_item != null).Select(r => r.m_item.gameObject.name));
+            var craftable = new HashSet<string>(db.m_recipes.Where(r => r != null && r.m_enabled && !r.m_noCraftOnlyUpgrade && r.m_item != null).Select(r => r.m_item.gameObject.name));
             foreach (var pair in GatedItemTypeHelper.AllItemsWithDetails)
             {
                 // Items gated by "none", outside the target tier, denied or not craftable are
                 // skipped.
                 if (pair.Value?.RequiredBosses == null || pair.Value.RequiredBosses.Contains("none") ||
                     Tier(pair.Value, order) != target || LootDenyList.IsDenied(pair.Key) || !craftable.Contains(pair.Key)) continue;
-                var prefab = t.GetItemPrefab(pair.Key)?.GetComponent<ItemDrop>();
+                var prefab = db.GetItemPrefab(pair.Key)?.GetComponent<ItemDrop>();
                 if (!Equipment(prefab?.m_itemData)) continue;
                 sameTier.Add(pair.Key);
                 if (prefab.m_itemData.m_shared.m_itemType == source.m_itemData.m_shared.m_itemType) sameSlot.Add(pair.Key);
@@ -343,14 +343,14 @@ public sealed class Plugin : MonoBehaviour
         try
         {
             var interval = AdventureDataManager.Gamble.GetCurrentInterval();
-            var groups = new Dictionary<SecretStashItemInfo, string>();
+            var offerKeys = new Dictionary<SecretStashItemInfo, string>();
             var changed = false;
             foreach (var offer in offers)
             {
                 if (!offer.IsGamble || !Equipment(offer.Item)) continue;
                 var id = GambleAdventureFeature.GetGambleID(offer);
                 var key = interval + "|" + id;
-                groups[offer] = key;
+                offerKeys[offer] = key;
                 // Each interval and gamble ID is decided once and kept in history, so reopening
                 // the vendor shows the same outcome.
                 changed |= StockRules.DecideOnce(instance.stock, key,
@@ -362,7 +362,7 @@ public sealed class Plugin : MonoBehaviour
             for (var index = 0; index < offers.Count; index++)
             {
                 var offer = offers[index];
-                if (!groups.TryGetValue(offer, out var key)) continue;
+                if (!offerKeys.TryGetValue(offer, out var key)) continue;
                 // The saved upgrade is checked again below, because the stored name may no longer
                 // resolve, be denied or count as equipment.
                 var upgrade = instance.stock[key].Upgrade;
