@@ -141,7 +141,7 @@ namespace LocalEpicLootLuckyFinds
             // Only static non-public methods are listed, which matches the "True|False" flags in
             // both keys. The exact-case name filter that follows means IgnoreCase never widens the
             // match.
-            var candidates = roller.GetMethods(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.IgnoreCase)
+            var candidates = roller.GetMethods(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.IgnoreCase)
                 .Where(method => method.Name == "RollLootTableInternal")
                 .Where(method =>
                 {

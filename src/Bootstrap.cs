@@ -9,7 +9,7 @@ using System.Runtime.CompilerServices;
 
 namespace LocalEpicLootLuckyFinds
 {
-    [BepInPlugin("local.epicloot.luckyfinds", "Epic Loot: Luck Finds", "1.5.5")]
+    [BepInPlugin(Plugin.Guid, "Epic Loot: Luck Finds", Version)]
     [BepInDependency("randyknapp.mods.epicloot")]
     public sealed class Bootstrap : BaseUnityPlugin
     {

@@ -36,7 +36,7 @@ namespace LocalEpicLootLuckyFinds
         {
             // Constructors are not MethodInfo, so their return type is written as System.Void,
             // which is what the .ctor entry expects.
-            return "M|" + m.DeclaringType.FullName.Replace('+', '/') + "|" + m.Name + "|" + m.IsStatic + "|" + m.IsPublic + "|" + (m is MethodInfo ? TypeName(((MethodInfo)m).ReturnType) : "System.Void") + "|" + string.Join(",", m.GetParameters().Select(p => TypeName(p.ParameterType)).ToArray());
+            return "M|" + m.DeclaringType.FullName.Replace('+', '/') + "|" + m.Name + "|" + m.IsStatic + "|" + m.IsPublic + "|" + (m is MethodInfo info ? TypeName(info.ReturnType) : "System.Void") + "|" + string.Join(",", m.GetParameters().Select(p => TypeName(p.ParameterType)).ToArray());
         }
         internal static string FieldKey(FieldInfo f) { return "F|" + f.DeclaringType.FullName.Replace('+', '/') + "|" + f.Name + "|" + f.IsStatic + "|" + f.IsPublic + "|" + TypeName(f.FieldType); }
 
